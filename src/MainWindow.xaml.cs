@@ -18,7 +18,7 @@ namespace SelveRo;
 
 public partial class MainWindow : Window
 {
-    private const string Host = "http://203.0.113.10:8081";
+    private static readonly string Host = Environment.GetEnvironmentVariable("CALMERIX_HOST") ?? "http://203.0.113.10:8081";
     private const string SteamAppId = "1091500";
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromMinutes(10) };
     private static readonly string StateDir = Path.Combine(
@@ -190,8 +190,8 @@ public partial class MainWindow : Window
 
             // A szerver fájljai csak ezzel a gombbal kerülnek be a játékba, az utolsó pillanatban.
             SetProgress(0, "A szerver fájljainak bekapcsolása…");
-            await Task.Run(() => Unpark(dir));
             launched = false;
+            await Task.Run(() => Unpark(dir));
 
             await Sync(dir, _manifest);
             await EnsureStarterSave();

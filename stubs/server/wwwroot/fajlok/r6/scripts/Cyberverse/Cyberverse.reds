@@ -1,0 +1,4 @@
+// A teszt szerver mintafájlja.
+public func CalmeRixTeszt() -> String {
+  return "CalmeRix";
+}
