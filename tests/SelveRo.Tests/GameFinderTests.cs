@@ -8,12 +8,12 @@ public sealed class GameFinderTests : IDisposable
 
     public void Dispose() => Directory.Delete(_dir, true);
 
-    private string PutExe(string source)
+    // A managed assembly stands in for the game exe: it has a version resource to read.
+    private void PutExe()
     {
         var exe = Path.Combine(_dir, GameFinder.ExeRelative);
         Directory.CreateDirectory(Path.GetDirectoryName(exe)!);
-        File.Copy(source, exe);
-        return exe;
+        File.Copy(typeof(GameFinder).Assembly.Location, exe);
     }
 
     [Fact]
@@ -21,7 +21,7 @@ public sealed class GameFinderTests : IDisposable
     {
         Assert.False(GameFinder.IsGameFolder(_dir));
         Assert.False(GameFinder.IsGameFolder(""));
-        PutExe(typeof(GameFinder).Assembly.Location);
+        PutExe();
         Assert.True(GameFinder.IsGameFolder(_dir));
     }
 
@@ -44,7 +44,7 @@ public sealed class GameFinderTests : IDisposable
     public void Version_ReadsTheExeOrGivesEmpty()
     {
         Assert.Equal("", GameFinder.Version(_dir));
-        PutExe(typeof(GameFinder).Assembly.Location);
+        PutExe();
         Assert.StartsWith("1.0.0", GameFinder.Version(_dir));
     }
 }
