@@ -224,7 +224,7 @@ public partial class MainWindow : Window
         {
             done++;
             SetProgress(100.0 * done / Math.Max(total, 1), $"Fájlok ellenőrzése ({done}/{total}): {f.Ut}");
-            var local = Path.Combine(gameDir, f.Ut.Replace('/', '\\'));
+            var local = GamePath(gameDir, f.Ut);
             if (!await IsUpToDate(local, f))
             {
                 SetProgress(100.0 * done / Math.Max(total, 1), $"Letöltés ({done}/{total}): {f.Ut}");
@@ -253,11 +253,21 @@ public partial class MainWindow : Window
         var wanted = new HashSet<string>(m.Fajlok.Select(f => f.Ut), StringComparer.OrdinalIgnoreCase);
         foreach (var ut in _state.Telepitett.Keys.Where(k => !wanted.Contains(k)).ToList())
         {
-            try { File.Delete(Path.Combine(gameDir, ut.Replace('/', '\\'))); } catch { }
+            try { File.Delete(GamePath(gameDir, ut)); } catch { }
             _state.Telepitett.Remove(ut);
         }
         SaveState();
         SetProgress(100, downloaded > 0 ? $"{downloaded} fájl frissítve." : "Minden fájl naprakész.");
+    }
+
+    // A manifest útvonala csak a játék mappáján belülre mutathat.
+    private static string GamePath(string gameDir, string ut)
+    {
+        var root = Path.GetFullPath(gameDir);
+        if (!Path.EndsInDirectorySeparator(root)) root += Path.DirectorySeparatorChar;
+        var local = Path.GetFullPath(Path.Combine(root, ut.Replace('/', '\\')));
+        return local.StartsWith(root, StringComparison.OrdinalIgnoreCase)
+            ? local : throw new IOException("Érvénytelen útvonal a manifestben: " + ut);
     }
 
     private async Task<bool> IsUpToDate(string local, ManifestFile f)
