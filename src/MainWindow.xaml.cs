@@ -68,8 +68,7 @@ public partial class MainWindow : Window
     {
         try
         {
-            var m = await Http.GetFromJsonAsync<Manifest>($"{Host}/api/manifest");
-            _manifest = m;
+            _manifest = await Http.GetFromJsonAsync<Manifest>($"{Host}/api/manifest");
             if (_manifest == null) return;
             DiscordButton.Visibility = string.IsNullOrWhiteSpace(_manifest.Discord)
                 ? Visibility.Collapsed : Visibility.Visible;
