@@ -353,9 +353,9 @@ public partial class MainWindow : Window
 
     private async Task Launch(string gameDir, Manifest m)
     {
-        var args = $"--launcher-skip -skipStartScreen " +
+        var args = "--launcher-skip -skipStartScreen " +
                    $"--cyberverse-server-address={m.SzerverCim} --cyberverse-server-port={m.SzerverPort}";
-        var exe = Path.Combine(gameDir, "bin\\x64\\Cyberpunk2077.exe");
+        var exe = Path.Combine(gameDir, GameFinder.ExeRelative);
         var bin = Path.GetDirectoryName(exe)!;
 
         if (GameFinder.IsSteam(gameDir))
