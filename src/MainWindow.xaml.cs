@@ -168,7 +168,7 @@ public partial class MainWindow : Window
         if (_busy) return;
         _busy = true;
         PlayButton.IsEnabled = false;
-        var launched = true;                          // eltérünk a parkolással, ha tényleg elindult a játék
+        var launched = true;                          // eltekintünk a parkolástól, ha tényleg elindult a játék
         var dir = _state.JatekMappa;
         try
         {
